@@ -13,6 +13,7 @@ public partial class FlyoutWindow : Window
     {
         InitializeComponent();
         _telemetry = telemetry;
+        _timer.Tick += (_, _) => Refresh();
         Loaded += (_, _) => { Refresh(); _timer.Start(); };
         Closed  += (_, _) => _timer.Stop();
     }

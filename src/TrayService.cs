@@ -59,11 +59,12 @@ public sealed class TrayService : IDisposable
         var flyout = new FlyoutWindow(_dashboard.DataService);
         var point = System.Windows.Forms.Cursor.Position;
         flyout.WindowStartupLocation = WindowStartupLocation.Manual;
-        var area = System.Windows.Forms.Screen.FromPoint(point).WorkingArea;
-        flyout.Left = Math.Max(area.Left + 4, Math.Min(point.X - flyout.Width + 12, area.Right - flyout.Width - 4));
-        // Example: cursor Y 1050, height 400, area bottom 1040 gives Min(638, 636), so Top is 636.
-        flyout.Top = Math.Max(area.Top + 4, Math.Min(point.Y - flyout.Height - 12, area.Bottom - flyout.Height - 4));
+        // Shown first, so SizeToContent has given the flyout its actual size before it is placed.
         flyout.Show();
+        var area = System.Windows.Forms.Screen.FromPoint(point).WorkingArea;
+        flyout.Left = Math.Max(area.Left + 4, Math.Min(point.X - flyout.ActualWidth + 12, area.Right - flyout.ActualWidth - 4));
+        // Example: cursor Y 1050, height 400, area bottom 1040 gives Min(638, 636), so Top is 636.
+        flyout.Top = Math.Max(area.Top + 4, Math.Min(point.Y - flyout.ActualHeight - 12, area.Bottom - flyout.ActualHeight - 4));
         flyout.Activate();
     }
 
