@@ -74,10 +74,10 @@ internal sealed class DevelopmentChatServer : IAsyncDisposable
             return;
         }
 
-        await SendHistoryAsync(socket);
-        await BroadcastAsync(new("presence", Guid.NewGuid().ToString("N"), "server", null, user + " online", "normal", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), null);
         try
         {
+            await SendHistoryAsync(socket, user);
+            await BroadcastAsync(new("presence", Guid.NewGuid().ToString("N"), "server", null, user + " online", "normal", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()), null);
             var buffer = new byte[8192];
             while (socket.State == WebSocketState.Open)
             {
@@ -155,11 +155,12 @@ internal sealed class DevelopmentChatServer : IAsyncDisposable
         finally { _sendGate.Release(); }
     }
 
-    private async Task SendHistoryAsync(WebSocket socket)
+    private async Task SendHistoryAsync(WebSocket socket, string user)
     {
         using SqliteConnection db = Open();
         using SqliteCommand cmd = db.CreateCommand();
-        cmd.CommandText = "SELECT id,sender,recipient,text,priority,unix_ms FROM messages ORDER BY unix_ms DESC LIMIT 100";
+        cmd.CommandText = "SELECT id,sender,recipient,text,priority,unix_ms FROM messages WHERE recipient IS NULL OR recipient = $u OR sender = $u ORDER BY unix_ms DESC LIMIT 100";
+        cmd.Parameters.AddWithValue("$u", user);
         using SqliteDataReader reader = cmd.ExecuteReader();
         var rows = new List<ChatPacket>();
         while (reader.Read())

@@ -6,6 +6,7 @@
  */
 namespace Evtavel.CommandCenter;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Threading;
@@ -42,10 +43,13 @@ public sealed class TrayService : IDisposable
 
         _repairTimer.Tick += (_, _) =>
         {
-            // Every tick hides the icon, swaps in a freshly drawn one and shows it again.
+            // Every tick hides the icon, swaps in a freshly drawn one, shows it again and frees the old one.
+            Icon old = _icon.Icon;
             _icon.Visible = false;
             _icon.Icon = CreateIcon();
             _icon.Visible = true;
+            DestroyIcon(old.Handle);
+            old.Dispose();
         };
         _repairTimer.Start();
     }
@@ -91,6 +95,9 @@ public sealed class TrayService : IDisposable
         graphics.DrawLine(cyan, 11, 17, 21, 17);
         return Icon.FromHandle(bitmap.GetHicon());
     }
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr handle);
 
     public void Dispose()
     {

@@ -39,7 +39,11 @@ public sealed class ChatTests : IDisposable
         {
             await server.StartAsync();
             await using var c = await ConnectAsync(server, "dev-c");
-            await WaitForAsync(c, "global-a");
+            await WaitForAsync(c, "dev-c online");
+            Assert.Contains(c.Received, p => p.Text == "global-a");
+            Assert.DoesNotContain(c.Received, p => p.Text == "private-a");
+            await using var b = await ConnectAsync(server, "dev-b");
+            await WaitForAsync(b, "private-a");
         }
     }
 
