@@ -57,7 +57,7 @@ public partial class App:Application{
   }
   // A new server over the same file and a new client dev-c must still receive global-a, showing
   // history survived the restart.
-  await using(var server=new DevelopmentChatServer(db)){await server.StartAsync();await using var b=new DevelopmentChatClient("dev-c");await b.ConnectAsync(server.Uri);await WaitForAsync(b,"global-a");}
+  await using(var server=new DevelopmentChatServer(db)){await server.StartAsync();await using var c=new DevelopmentChatClient("dev-c");await c.ConnectAsync(server.Uri);await WaitForAsync(c,"global-a");}
   File.AppendAllText(Path.Combine(Path.GetTempPath(),"evtavel-chat-4206-test.log"),"PASS global/private/history/rate-limit/authorization"+Environment.NewLine);Environment.ExitCode=0;}
   catch(Exception ex){File.AppendAllText(Path.Combine(Path.GetTempPath(),"evtavel-chat-4206-test.log"),"FAIL "+ex+Environment.NewLine);Environment.ExitCode=1;}
   finally{Shutdown();}}
